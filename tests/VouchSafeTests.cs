@@ -83,14 +83,6 @@ namespace Compatibility
         }
 
         [Fact]
-        public void PassesOnASupportedMachine ()
-        {
-            bool passed;
-            Assert.Empty(Run("Windows 7 Professional", "4,0,30319", false, DialogResult.OK, out passed));
-            Assert.True(passed);
-        }
-
-        [Fact]
         public void RefusesWhenAnotherCopyIsRunning ()
         {
             bool passed;
@@ -114,11 +106,13 @@ namespace Compatibility
             Assert.False(passed);
         }
 
+        // The first row is the machine that stubs/registry stands in for.
         [Theory]
+        [InlineData("Windows 7 Professional", "4,0,30319")]
         [InlineData("Windows Vista Business", "4,0,30319")]
         [InlineData("Windows 8.1 Pro", "4,0,30319")]
         [InlineData("Windows 7 Professional", "10,0")]
-        public void PassesSupportedNamesAndVersions (string productName, string version)
+        public void PassesOnSupportedMachines (string productName, string version)
         {
             bool passed;
             Assert.Empty(Run(productName, version, false, DialogResult.OK, out passed));

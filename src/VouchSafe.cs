@@ -68,23 +68,22 @@ namespace Compatibility
             {
                 RegistryKey key = localRegistry.OpenSubKey(registryName);
                 version = (String)key.GetValue(null);
-                // When several .NET entries exist, the last one listed wins, which is not
-                // necessarily the highest version.
+                // When several .NET entries exist, the highest version wins.
                 if (version != null && version.IndexOf(".NET Framework") != -1)
                 {
-                    fullRelease = (String)key.GetValue("Version"); // Version is a String.
+                    fullRelease = (String)key.GetValue("Version", "0"); // Version is a String.
+                    fullRelease = fullRelease.Replace(",", "."); // Translate version info into a float from a string.
+                                                                 // This works across cultures as some cultures use "," and not "."
+                    Regex digitsOnly = new Regex(@"^(\d+)(.+)$"); // Remove some unwanted characters, like letters.
+                    // Keeps only the leading digits, so "4.0.30319" becomes "4" and the minor part is
+                    // dropped before the comparison.
+                    fullRelease = digitsOnly.Replace(fullRelease, "$1");
+
+                    releaseVersion = Math.Max(releaseVersion, float.Parse(fullRelease)); // Convert the string into a number.
                 }
             }
-            // If no .NET entry was found, fullRelease stays empty and float.Parse throws.
-            fullRelease = fullRelease.Replace(",", "."); // Translate version info into a float from a string.
-                                                         // This works across cultures as some cultures use "," and not "."
-            Regex digitsOnly = new Regex(@"^(\d+)(.+)$"); // Remove some unwanted characters, like letters.
-            // Keeps only the leading digits, so "4.0.30319" becomes "4" and the minor part is
-            // dropped before the comparison.
-            fullRelease = digitsOnly.Replace(fullRelease, "$1");
-
-            releaseVersion = float.Parse(fullRelease); // Convert the string into a number.
-                                                       // Check for information about the .net version.
+            // If no .NET entry was found, releaseVersion stays 0 and the message below is shown.
+            // Check for information about the .net version.
             if (releaseVersion < 4)
             {
                 // The program requires .NET 4.0 or greater.

@@ -39,10 +39,18 @@ namespace Compatibility
         }
 
         // Runs the gate as Main does, answering each message box with answer; returns the messages shown.
+        // A null version leaves the .NET entry without a Version value.
         static List<string> Run (string productName, string version, bool otherCopy, DialogResult answer, out bool passed)
         {
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion").SetValue("ProductName", productName);
-            Registry.LocalMachine.CreateSubKey(DotNetEntry).SetValue("Version", version);
+            if (version == null)
+            {
+                Registry.LocalMachine.CreateSubKey(DotNetEntry).DeleteValue("Version", false);
+            }
+            else
+            {
+                Registry.LocalMachine.CreateSubKey(DotNetEntry).SetValue("Version", version);
+            }
             List<string> messages = new List<string>();
             Timer timer = new Timer();
             timer.Interval = 100;
@@ -96,6 +104,47 @@ namespace Compatibility
             bool passed;
             Assert.Equal(new[] { OldDotNet }, Run("Windows 7 Professional", "3,5,30729,01", false, DialogResult.OK, out passed));
             Assert.False(passed);
+        }
+
+        // The first row has no .NET entry at all, the second a .NET entry without a Version.
+        [Theory]
+        [InlineData("Some Other Component")]
+        [InlineData("Microsoft .NET Framework")]
+        public void RefusesWhenNoDotNetVersionIsFound (string entryName)
+        {
+            bool passed;
+            RegistryKey entry = Registry.LocalMachine.CreateSubKey(DotNetEntry);
+            entry.SetValue("", entryName);
+            try
+            {
+                Assert.Equal(new[] { OldDotNet }, Run("Windows 7 Professional", null, false, DialogResult.OK, out passed));
+            }
+            finally
+            {
+                entry.SetValue("", "Microsoft .NET Framework");
+            }
+            Assert.False(passed);
+        }
+
+        // Mono's subkey order is not fixed, so each row puts the older version in the other entry.
+        [Theory]
+        [InlineData("4,0,30319", "3,5,30729,01")]
+        [InlineData("3,5,30729,01", "4,0,30319")]
+        public void PassesOnTheHighestOfSeveralDotNetEntries (string version, string otherVersion)
+        {
+            bool passed;
+            RegistryKey other = Registry.LocalMachine.CreateSubKey(DotNetEntry + "-other");
+            other.SetValue("", "Microsoft .NET Framework");
+            other.SetValue("Version", otherVersion);
+            try
+            {
+                Assert.Empty(Run("Windows 7 Professional", version, false, DialogResult.OK, out passed));
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(DotNetEntry + "-other");
+            }
+            Assert.True(passed);
         }
 
         [Fact]

@@ -81,7 +81,9 @@ namespace Compatibility
 
                     releaseVersion = Math.Max(releaseVersion, float.Parse(fullRelease)); // Convert the string into a number.
                 }
+                key.Close();
             }
+            localRegistry.Close();
             // If no .NET entry was found, releaseVersion stays 0 and the message below is shown.
             // Check for information about the .net version.
             if (releaseVersion < 4)
@@ -105,6 +107,7 @@ namespace Compatibility
             // ToString is called on the raw value, so a missing ProductName throws rather than
             // producing an empty name.
             String operatingSystem = (string) newKey.GetValue("ProductName").ToString();
+            newKey.Close();
             DialogResult result;
             bool valid = false;
 

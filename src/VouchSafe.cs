@@ -40,7 +40,7 @@ namespace Compatibility
                 {
                     // A failure is counted only when the user closes the message with OK, so any
                     // other dialog result lets the program start.
-                    compatibilityErrors = (short) (compatibilityErrors + 1);
+                    compatibilityErrors++;
                 }
             }
             // Always true because the multicast result comes only from CompatibilityStatus; the
@@ -94,7 +94,7 @@ namespace Compatibility
                 DialogResult result = MessageManager.Dialog.Message("Error", "Version 4.0 or better of the Microsoft .NET\nFramework Client Profile must be installed\nto use this program.", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 if (result == DialogResult.OK)
                 {
-                    compatibilityErrors = (short) (compatibilityErrors + 1);
+                    compatibilityErrors++;
                 }
             }
             return true;
@@ -106,7 +106,7 @@ namespace Compatibility
             RegistryKey newKey = localRegistry.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
             // ToString is called on the raw value, so a missing ProductName throws rather than
             // producing an empty name.
-            String operatingSystem = (string) newKey.GetValue("ProductName").ToString();
+            String operatingSystem = newKey.GetValue("ProductName").ToString();
             newKey.Close();
             DialogResult result;
             bool valid = false;
@@ -130,7 +130,7 @@ namespace Compatibility
                 result = MessageManager.Dialog.Message("Error", "You need Windows 7, 8 or Vista\nto use this program.", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 if (result == DialogResult.OK)
                 {
-                    compatibilityErrors = (short) (compatibilityErrors + 1);
+                    compatibilityErrors++;
                 }
             }
             return true;

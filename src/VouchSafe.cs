@@ -55,7 +55,7 @@ namespace Compatibility
             // It should not be assumed that .NET will always be 4.x or greater.
             // In addition the install code for .net is actually defaulted to install the full .NET package
             // when the much smaller client profile will work just fine.
-            String version;
+            String componentName;
             String fullRelease = "";
             float releaseVersion = 0; // Release version must always be an integer or float.
 
@@ -67,9 +67,9 @@ namespace Compatibility
             foreach (String registryName in registryNames)
             {
                 RegistryKey key = localRegistry.OpenSubKey(registryName);
-                version = (String)key.GetValue(null);
+                componentName = (String)key.GetValue(null);
                 // When several .NET entries exist, the highest version wins.
-                if (version != null && version.IndexOf(".NET Framework") != -1)
+                if (componentName != null && componentName.IndexOf(".NET Framework") != -1)
                 {
                     fullRelease = (String)key.GetValue("Version", "0"); // Version is a String.
                     fullRelease = fullRelease.Replace(",", "."); // Translate version info into a float from a string.

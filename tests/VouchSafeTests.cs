@@ -43,13 +43,14 @@ namespace Compatibility
         static List<string> Run (string productName, string version, bool otherCopy, DialogResult answer, out bool passed)
         {
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion").SetValue("ProductName", productName);
+            RegistryKey entry = Registry.LocalMachine.CreateSubKey(DotNetEntry);
             if (version == null)
             {
-                Registry.LocalMachine.CreateSubKey(DotNetEntry).DeleteValue("Version", false);
+                entry.DeleteValue("Version", false);
             }
             else
             {
-                Registry.LocalMachine.CreateSubKey(DotNetEntry).SetValue("Version", version);
+                entry.SetValue("Version", version);
             }
             List<string> messages = new List<string>();
             Timer timer = new Timer();
